@@ -76,7 +76,6 @@ namespace PosUpdater.Tests
         public void InstallUnpacksTheInstallPackage()
         {
             Serve();
-            Publish("KOT Update", "UpdatePackage.zip", "VELLENO - RMS", "data.txt");
             Publish("KOT Update", "InstallPackage.zip", "VELLENO - RMS", "data.txt");
 
             Run(app, "-install", "-kot");
