@@ -130,6 +130,8 @@ namespace PosUpdater
                                         if (file.FullName.ToLower() == "systemcheck.exe") continue;
                                         var targetPath = GetExtractPath(Environment.CurrentDirectory, file.FullName);
                                         if (targetPath == null) continue;
+                                        Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
+                                        if (String.IsNullOrEmpty(file.Name)) continue;
                                         if (File.Exists(targetPath))
                                             File.Delete(targetPath);
 

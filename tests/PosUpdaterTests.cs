@@ -57,12 +57,13 @@ namespace PosUpdater.Tests
         public void UpdateUnpacksANewerPackageOnceAndStartsTheProgram(string job, string folder, string program)
         {
             Serve();
-            Publish(folder, "UpdatePackage.zip", program, "data.txt", "systemcheck.exe", "../x.txt");
+            Publish(folder, "UpdatePackage.zip", program, "data.txt", "sub/data.txt", "systemcheck.exe", "../x.txt");
 
             var output = Run(app, job);
             Assert.Contains("Repair Complete.", output);
             Assert.Contains(program + ".exe started", output);
             Assert.Equal("UpdatePackage.zip", File.ReadAllText(Path.Combine(app, "data.txt")));
+            Assert.True(File.Exists(Path.Combine(app, "sub", "data.txt")));
             Assert.False(File.Exists(Path.Combine(app, "systemcheck.exe")));
             Assert.False(File.Exists(Path.Combine(root, "x.txt")));
             Assert.True(File.Exists(Path.Combine(config, "VELLENO", program, "LastCheck.txt")));
