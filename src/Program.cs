@@ -124,18 +124,20 @@ namespace PosUpdater
                                     Directory.CreateDirectory(storagePath + @"Downloads\" + folderName);
                                     wc.DownloadFile(updateUrl + @"/" + packageName, storagePath + @"Downloads\" + folderName + "\\UpdatePackage.zip");
 
-                                    var fileZipStream = ZipFile.OpenRead(storagePath + @"Downloads\" + folderName + "\\UpdatePackage.zip");
-                                    foreach (var file in fileZipStream.Entries)
+                                    using (var fileZipStream = ZipFile.OpenRead(storagePath + @"Downloads\" + folderName + "\\UpdatePackage.zip"))
                                     {
-                                        if (file.FullName.ToLower() == "systemcheck.exe") continue;
-                                        var targetPath = GetExtractPath(Environment.CurrentDirectory, file.FullName);
-                                        if (targetPath == null) continue;
-                                        Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
-                                        if (String.IsNullOrEmpty(file.Name)) continue;
-                                        if (File.Exists(targetPath))
-                                            File.Delete(targetPath);
+                                        foreach (var file in fileZipStream.Entries)
+                                        {
+                                            if (file.FullName.ToLower() == "systemcheck.exe") continue;
+                                            var targetPath = GetExtractPath(Environment.CurrentDirectory, file.FullName);
+                                            if (targetPath == null) continue;
+                                            Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
+                                            if (String.IsNullOrEmpty(file.Name)) continue;
+                                            if (File.Exists(targetPath))
+                                                File.Delete(targetPath);
 
-                                        file.ExtractToFile(targetPath);
+                                            file.ExtractToFile(targetPath);
+                                        }
                                     }
                                     File.WriteAllText(storagePath + @"LastCheck.txt", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"));
                                     Console.WriteLine("Repair Complete.");
