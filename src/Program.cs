@@ -89,12 +89,12 @@ namespace PosUpdater
                         break;
                 }
 
-                if (new List<string>() { "-pos_backend", "-pos_frontend", "-kot" }.Any(x => x == arg))
+                if (new List<string>() { "-pos_backend", "-pos_frontend", "-kot" }.Any(x => x == arg.ToLower()))
                 {
                     try
                     {
                         var packageName = "UpdatePackage.zip";
-                        if (args.Any(x => x == "-install")) packageName = "InstallPackage.zip";
+                        if (args.Any(x => x.ToLower() == "-install")) packageName = "InstallPackage.zip";
 
                         var storagePath = dataPath + @"" + appName + "\\";
                         if (!Directory.Exists(storagePath + @"Downloads")) Directory.CreateDirectory(storagePath + @"Downloads");
