@@ -40,17 +40,17 @@ namespace PosUpdater
                 {
                     case "-pos_backend":
                         appName = "POS";
-                        updateUrl = updateInfoUrl = updateUrl + "/POS%20Backend%20Update/";
+                        updateInfoUrl = updateUrl + "/POS%20Backend%20Update/";
                         break;
 
                     case "-pos_frontend":
                         appName = "VELLENO POS";
-                        updateUrl = updateInfoUrl = updateUrl + "/POS%20Frontend%20Update/";
+                        updateInfoUrl = updateUrl + "/POS%20Frontend%20Update/";
                         break;
 
                     case "-kot":
                         appName = "VELLENO - RMS";
-                        updateUrl = updateInfoUrl = updateUrl + "/KOT%20Update/";
+                        updateInfoUrl = updateUrl + "/KOT%20Update/";
                         break;
 
                     case "-server":
@@ -122,7 +122,7 @@ namespace PosUpdater
 
                                     var folderName = Guid.NewGuid().ToString().ToUpper();
                                     Directory.CreateDirectory(storagePath + @"Downloads\" + folderName);
-                                    wc.DownloadFile(updateUrl + @"/" + packageName, storagePath + @"Downloads\" + folderName + "\\UpdatePackage.zip");
+                                    wc.DownloadFile(updateInfoUrl + packageName, storagePath + @"Downloads\" + folderName + "\\UpdatePackage.zip");
 
                                     using (var fileZipStream = ZipFile.OpenRead(storagePath + @"Downloads\" + folderName + "\\UpdatePackage.zip"))
                                     {
