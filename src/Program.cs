@@ -103,6 +103,7 @@ namespace PosUpdater
                         {
                             LastUpdateDate = DateTime.Parse(File.ReadAllText(storagePath + @"LastCheck.txt"));
                         }
+                        else LastUpdateDate = new DateTime(2000, 1, 1);
 
                         using (var wc = new WebClient())
                         {
