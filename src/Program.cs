@@ -68,7 +68,7 @@ namespace PosUpdater
                                 archive.CreateEntryFromFile(file, new FileInfo(file).Name);
                             }
                         }
-                        File.WriteAllText(Environment.CurrentDirectory + "\\UpdateInfo.txt", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"));
+                        File.WriteAllText(Environment.CurrentDirectory + "\\UpdateInfo.txt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                         break;
 
                     case "-kill":
@@ -140,7 +140,7 @@ namespace PosUpdater
                                             file.ExtractToFile(targetPath);
                                         }
                                     }
-                                    File.WriteAllText(storagePath + @"LastCheck.txt", DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss tt"));
+                                    File.WriteAllText(storagePath + @"LastCheck.txt", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                                     Console.WriteLine("Repair Complete.");
                                 }
                             }
