@@ -28,7 +28,7 @@ namespace PosUpdater
 
             if (File.Exists(dataPath + @"POS\UpdateUrl.txt"))
             {
-                updateUrl = File.ReadAllText(dataPath + @"POS\UpdateUrl.txt");
+                updateUrl = File.ReadAllText(dataPath + @"POS\UpdateUrl.txt").Trim();
             }
 
             foreach (var arg in args)
