@@ -6,7 +6,6 @@ using System.Threading;
 using System.Net;
 using System.Collections.Generic;
 using System.IO.Compression;
-using System.Diagnostics.CodeAnalysis;
 
 namespace PosUpdater
 {
@@ -96,7 +95,7 @@ namespace PosUpdater
                         var packageName = "UpdatePackage.zip";
                         if (args.Any(x => x.ToLower() == "-install")) packageName = "InstallPackage.zip";
 
-                        var storagePath = dataPath + @"" + appName + "\\";
+                        var storagePath = dataPath + appName + "\\";
                         if (!Directory.Exists(storagePath + @"Downloads")) Directory.CreateDirectory(storagePath + @"Downloads");
 
                         if (File.Exists(storagePath + @"LastCheck.txt"))
