@@ -71,16 +71,16 @@ namespace PosUpdater
                         break;
 
                     case "-kill":
-                        var processAll = Process.GetProcessesByName("POS");
-                        for (var i = 0; i < processAll.Length; i++)
+                        var backendProcesses = Process.GetProcessesByName("POS");
+                        for (var i = 0; i < backendProcesses.Length; i++)
                         {
-                            var process = processAll[i];
+                            var process = backendProcesses[i];
                             process.Kill();
                             Thread.Sleep(1000);
                         }
 
-                        var processAll1 = Process.GetProcessesByName("VELLENO POS");
-                        foreach (var process in processAll1)
+                        var frontendProcesses = Process.GetProcessesByName("VELLENO POS");
+                        foreach (var process in frontendProcesses)
                         {
                             process.Kill();
                             Thread.Sleep(1000);
