@@ -124,9 +124,9 @@ namespace PosUpdater
                                     Directory.CreateDirectory(storagePath + @"Downloads\" + folderName);
                                     wc.DownloadFile(updateInfoUrl + packageName, storagePath + @"Downloads\" + folderName + "\\UpdatePackage.zip");
 
-                                    using (var fileZipStream = ZipFile.OpenRead(storagePath + @"Downloads\" + folderName + "\\UpdatePackage.zip"))
+                                    using (var package = ZipFile.OpenRead(storagePath + @"Downloads\" + folderName + "\\UpdatePackage.zip"))
                                     {
-                                        foreach (var file in fileZipStream.Entries)
+                                        foreach (var file in package.Entries)
                                         {
                                             if (file.FullName.ToLower() == "systemcheck.exe") continue;
                                             var targetPath = GetExtractPath(Environment.CurrentDirectory, file.FullName);
